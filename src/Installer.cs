@@ -954,17 +954,17 @@ namespace StubInstallerV3
             var version = new Version();
             try
             {
-                version.Major = Convert.ToInt32(versionURL[0]);
+                version.Major = Convert.ToInt32(versionURL.Split('.')[0]);
             }
             catch (Exception) { }
             try
             {
-                version.Minor = Convert.ToInt32(versionURL[1]);
+                version.Minor = Convert.ToInt32(versionURL.Split('.')[1]);
             }
             catch (Exception) { }
             try
             {
-                version.Revision = Convert.ToInt32(versionURL[2]);
+                version.Revision = Convert.ToInt32(versionURL.Split('.')[2]);
             }
             catch (Exception) { }
 
@@ -1068,7 +1068,7 @@ namespace StubInstallerV3
 
         static void Main(string[] args)
         {
-            var processorArchitecture = System.Environment.GetEnvironmentVariable("PROCESSOR_ARCHITECTURE", EnvironmentVariableTarget.Machine);
+            var processorArchitecture = System.Environment.GetEnvironmentVariable("PROCESSOR_ARCHITECTURE", EnvironmentVariableTarget.Machine) ?? System.Environment.GetEnvironmentVariable("PROCESSOR_ARCHITECTURE");
             if (processorArchitecture.ToLower().Contains("arm"))
             {
                 System.Console.WriteLine("This installer is incompatible with devices running ARM processors.");
