@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using Xunit;
 
 namespace StubInstallerV3.Tests
@@ -83,10 +84,10 @@ namespace StubInstallerV3.Tests
         [Fact]
         public void GroupKeyInFileNameInstalls()
         {
-            var installer = System.IO.Path.Combine(machine.Folder, "EvroRiaInstaller_" + ApiServer.InstallKey + "_a.exe");
-            var build = System.IO.Path.Combine(Machine.Root, "src", "bin", "Debug", "net48");
-            System.IO.File.Copy(System.IO.Path.Combine(build, "StubInstallerV3.exe"), installer);
-            System.IO.File.Copy(System.IO.Path.Combine(build, "ServiceControllerStandIn.dll"), System.IO.Path.Combine(machine.Folder, "ServiceControllerStandIn.dll"));
+            var installer = Path.Combine(machine.Folder, "EvroRiaInstaller_" + ApiServer.InstallKey + "_a.exe");
+            var build = Path.Combine(Machine.Root, "src", "bin", "Debug", "net48");
+            File.Copy(Path.Combine(build, "StubInstallerV3.exe"), installer);
+            File.Copy(Path.Combine(build, "ServiceControllerStandIn.dll"), Path.Combine(machine.Folder, "ServiceControllerStandIn.dll"));
 
             machine.Run(new Dictionary<string, string> { ["INSTALLER"] = installer }, ApiUrl);
 

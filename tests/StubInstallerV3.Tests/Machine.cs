@@ -18,6 +18,9 @@ namespace StubInstallerV3.Tests
     {
         public static readonly string Root = FindRoot();
 
+        /// <summary>The folders of one test run, cleared when the run starts.</summary>
+        static readonly string RunFolder = ClearedRunFolder();
+
         public string Folder { get; } = NewFolder();
 
         public string Run(params string[] args)
@@ -88,7 +91,7 @@ namespace StubInstallerV3.Tests
 
         public static string NewFolder()
         {
-            var folder = Path.Combine(Path.GetTempPath(), "stubinstaller-" + Guid.NewGuid().ToString("N"));
+            var folder = Path.Combine(RunFolder, Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(folder);
             return folder;
         }
@@ -100,6 +103,13 @@ namespace StubInstallerV3.Tests
             var port = ((IPEndPoint)listener.LocalEndpoint).Port;
             listener.Stop();
             return port;
+        }
+
+        static string ClearedRunFolder()
+        {
+            var folder = Path.Combine(Path.GetTempPath(), "stubinstaller-tests");
+            if (Directory.Exists(folder)) Directory.Delete(folder, true);
+            return folder;
         }
 
         static string FindRoot()
