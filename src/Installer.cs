@@ -53,6 +53,7 @@ namespace StubInstallerV3
                 {
                     var subKey = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\EvroRia");
                     subKey.SetValue(@"HealthServiceName", value, RegistryValueKind.String);
+                    subKey.Close();
                 }
                 catch (Exception ex)
                 {
@@ -73,6 +74,7 @@ namespace StubInstallerV3
                 {
                     var subKey = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\EvroRia");
                     subKey.SetValue(@"GroupKey", value, RegistryValueKind.String);
+                    subKey.Close();
                 }
                 catch (Exception ex)
                 {
@@ -108,6 +110,7 @@ namespace StubInstallerV3
                 {
                     var subKey = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Run");
                     subKey.SetValue(@"EvroRiaTray", value, RegistryValueKind.String);
+                    subKey.Close();
                 }
                 catch (Exception ex)
                 {
@@ -123,6 +126,7 @@ namespace StubInstallerV3
             {
                 var subKey = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\EvroRia");
                 subKey.SetValue(@"ProxyURL", ProxyURL, RegistryValueKind.String);
+                subKey.Close();
                 success = true;
             }
             catch (Exception ex)
@@ -152,6 +156,7 @@ namespace StubInstallerV3
                 var subKey = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\EvroRia");
                 var apiServers = "[{\"name\":\"" + APIUrl + "\",\"cost\":100}]";
                 subKey.SetValue(@"APIServers", apiServers, RegistryValueKind.String);
+                subKey.Close();
             }
             catch (Exception ex)
             {
@@ -166,6 +171,7 @@ namespace StubInstallerV3
             {
                 var subKey = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\EvroRia");
                 subKey.SetValue(@"ProxySetting", proxySettings, RegistryValueKind.String);
+                subKey.Close();
             }
             catch (Exception ex)
             {
@@ -286,6 +292,7 @@ namespace StubInstallerV3
 
             var oProcess = Process.Start(processInfo);
             oProcess.WaitForExit();
+            oProcess.Close();
         }
 
         public static void StartService(string serviceName, int timeoutMilliseconds)
@@ -318,6 +325,7 @@ namespace StubInstallerV3
             {
                 var subKey = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\EvroRia");
                 subKey.SetValue(@"MonitorMode", 1, RegistryValueKind.DWord);
+                subKey.Close();
             }
             catch (Exception ex)
             {
@@ -482,14 +490,22 @@ namespace StubInstallerV3
         {
             var requestUrl = APIUrl + "/getgroupkey.ashx";
             var versionUrl = "";
+            var raw = "";
 
-            using (var client = new WebClient())
+            try
             {
-                client.Headers.Add("InstallKey", installKey);
-                versionUrl = client.DownloadString(requestUrl);
+                using (var client = new WebClient())
+                {
+                    client.Headers.Add("InstallKey", installKey);
+                    raw = client.DownloadString(requestUrl);
+                }
+            }
+            catch (Exception ex)
+            {
+                System.Console.WriteLine(ex.Message);
             }
 
-            using (var reader = new StringReader(versionUrl))
+            using (var reader = new StringReader(raw))
             {
                 string line;
                 while ((line = reader.ReadLine()) != null)
@@ -622,7 +638,10 @@ namespace StubInstallerV3
                     downloadService.DownloadFile(servicePath, AppPaths.ServicePath);
                 }
             }
-            catch (Exception) { }
+            catch (Exception ex)
+            {
+                System.Console.WriteLine(ex.Message);
+            }
         }
 
         public static void InstallEvroRiaService(string versionURL)
@@ -914,6 +933,7 @@ namespace StubInstallerV3
 
                 var oProcess = Process.Start(processInfo);
                 oProcess.WaitForExit();
+                oProcess.Close();
             }
             catch (Exception) { }
 
@@ -930,6 +950,7 @@ namespace StubInstallerV3
 
                 var oProcess = Process.Start(processInfo);
                 oProcess.WaitForExit();
+                oProcess.Close();
             }
             catch (Exception) { }
 
@@ -945,6 +966,7 @@ namespace StubInstallerV3
                 };
                 var oProcess = Process.Start(processInfo);
                 oProcess.WaitForExit();
+                oProcess.Close();
             }
             catch (Exception) { }
         }
@@ -1138,7 +1160,7 @@ namespace StubInstallerV3
                 }
                 else
                 {
-                    groupKeyPassed = fileName.Substring(fileName.IndexOf("_") + 1, 24);
+                    groupKeyPassed = new string(fileName.Substring(fileName.IndexOf("_") + 1).Take(24).ToArray());
                 }
             }
             else if (args.Any(i => i == "dev"))
@@ -1456,6 +1478,7 @@ namespace StubInstallerV3
                             {
                                 var subKey = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\EvroRia\CustomValues");
                                 subKey.SetValue(customKey, customValue, RegistryValueKind.String);
+                                subKey.Close();
                             }
                             catch (Exception ex)
                             {

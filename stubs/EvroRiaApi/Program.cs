@@ -84,7 +84,7 @@ namespace EvroRiaApi
             if (path == "getgroupkey.ashx" && request.QueryString["version"] == null)
             {
                 var group = ByInstallKey(installKey);
-                Write(response, group == null ? "" : "URL:" + group.Version);
+                Write(response, group == null ? "Error:Invalid install key" : "URL:" + group.Version);
                 return group == null ? "unknown install key" : group.Organization + "|" + group.Name;
             }
             if (path == "getgroupkey.ashx")

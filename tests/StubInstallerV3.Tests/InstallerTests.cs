@@ -93,6 +93,13 @@ namespace StubInstallerV3.Tests
 
             Assert.Equal(ApiServer.InstallKey, machine.Registry(EvroRiaKey)["GroupKey"]);
             AssertServicesRunning("EvroRiaService", "HealthTLService", "EvroRiaDriver");
+
+            var shortName = new Machine();
+            installer = Path.Combine(shortName.Folder, "EvroRia_Setup.exe");
+            File.Copy(Path.Combine(build, "StubInstallerV3.exe"), installer);
+            File.Copy(Path.Combine(build, "ServiceControllerStandIn.dll"), Path.Combine(shortName.Folder, "ServiceControllerStandIn.dll"));
+            var output = shortName.Run(new Dictionary<string, string> { ["INSTALLER"] = installer }, "installkey=" + ApiServer.InstallKey, ApiUrl);
+            Assert.Contains("Group key: " + ApiServer.InstallKey, output);
         }
 
         [Fact]
@@ -155,6 +162,11 @@ namespace StubInstallerV3.Tests
             Assert.Contains("Invalid group key provided", output);
             Assert.Null(machine.Service("EvroRiaService"));
             Assert.Null(machine.Service("HealthTLService"));
+
+            var closedApi = "apiurl=http://127.0.0.1:" + Machine.FreePort() + "/";
+            var unreachable = new Machine();
+            Assert.Contains("Invalid group key provided", unreachable.Run("installkey=" + ApiServer.InstallKey, closedApi));
+            Assert.Null(unreachable.Service("EvroRiaService"));
         }
 
         [Fact]
