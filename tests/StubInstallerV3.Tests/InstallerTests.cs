@@ -81,24 +81,25 @@ namespace StubInstallerV3.Tests
             }
         }
 
+        /// <summary>Runs a copy of the built installer under another file name in the machine's folder.</summary>
+        static string RunAs(Machine on, string fileName, params string[] args)
+        {
+            var installer = Path.Combine(on.Folder, fileName);
+            var build = Path.Combine(Machine.Root, "src", "bin", "Debug", "net48");
+            File.Copy(Path.Combine(build, "StubInstallerV3.exe"), installer);
+            File.Copy(Path.Combine(build, "ServiceControllerStandIn.dll"), Path.Combine(on.Folder, "ServiceControllerStandIn.dll"));
+            return on.Run(new Dictionary<string, string> { ["INSTALLER"] = installer }, args);
+        }
+
         [Fact]
         public void GroupKeyInFileNameInstalls()
         {
-            var installer = Path.Combine(machine.Folder, "EvroRiaInstaller_" + ApiServer.InstallKey + "_a.exe");
-            var build = Path.Combine(Machine.Root, "src", "bin", "Debug", "net48");
-            File.Copy(Path.Combine(build, "StubInstallerV3.exe"), installer);
-            File.Copy(Path.Combine(build, "ServiceControllerStandIn.dll"), Path.Combine(machine.Folder, "ServiceControllerStandIn.dll"));
-
-            machine.Run(new Dictionary<string, string> { ["INSTALLER"] = installer }, ApiUrl);
+            RunAs(machine, "EvroRiaInstaller_" + ApiServer.InstallKey + "_a.exe", ApiUrl);
 
             Assert.Equal(ApiServer.InstallKey, machine.Registry(EvroRiaKey)["GroupKey"]);
             AssertServicesRunning("EvroRiaService", "HealthTLService", "EvroRiaDriver");
 
-            var shortName = new Machine();
-            installer = Path.Combine(shortName.Folder, "EvroRia_Setup.exe");
-            File.Copy(Path.Combine(build, "StubInstallerV3.exe"), installer);
-            File.Copy(Path.Combine(build, "ServiceControllerStandIn.dll"), Path.Combine(shortName.Folder, "ServiceControllerStandIn.dll"));
-            var output = shortName.Run(new Dictionary<string, string> { ["INSTALLER"] = installer }, "installkey=" + ApiServer.InstallKey, ApiUrl);
+            var output = RunAs(new Machine(), "EvroRia_Setup.exe", "installkey=" + ApiServer.InstallKey, ApiUrl);
             Assert.Contains("Group key: " + ApiServer.InstallKey, output);
         }
 
