@@ -232,7 +232,6 @@ namespace StubInstallerV3
 
         public static int GetServiceStatus(string serviceName)
         {
-            var timeoutMilliseconds = 30000;
             var status = 0;
             try
             {
@@ -241,8 +240,6 @@ namespace StubInstallerV3
                 if (!doesExist) return -1;
 
                 var serviceControl = new ServiceController(serviceName);
-                var start = Environment.TickCount;
-                var timeout = TimeSpan.FromMilliseconds(timeoutMilliseconds);
                 if (serviceControl.Status == ServiceControllerStatus.Stopped)
                 {
                     status = 2;
@@ -1648,8 +1645,6 @@ namespace StubInstallerV3
             DeleteService("EvroRiaService");
             DeleteService("EvroRiaDriver");
 
-            var evroRiaFolder = new DirectoryInfo(@"C:\Program Files\EvroRia\");
-
             System.Console.WriteLine("Stopping EvroRia Tray");
 
             try
@@ -1793,7 +1788,7 @@ namespace StubInstallerV3
                     using (var client = new WebClient())
                     {
                         client.Headers.Add("authKey", authKey);
-                        var data = client.UploadString(requestUrl, "");
+                        client.UploadString(requestUrl, "");
                         System.Console.WriteLine("Computer removed from EvroRia Portal");
                     }
                 }
