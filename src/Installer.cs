@@ -263,16 +263,16 @@ namespace StubInstallerV3
 
         public static bool DoesServiceExist(string serviceName)
         {
-            ServiceController[] doesExist;
+            ServiceController[] services;
             if (serviceName.ToLower() == "evroriadriver")
             {
-                doesExist = ServiceController.GetDevices();
+                services = ServiceController.GetDevices();
             }
             else
             {
-                doesExist = ServiceController.GetServices();
+                services = ServiceController.GetServices();
             }
-            var service = doesExist.FirstOrDefault(s => s.ServiceName.ToLower() == serviceName.ToLower());
+            var service = services.FirstOrDefault(s => s.ServiceName.ToLower() == serviceName.ToLower());
             return service != null;
         }
 
@@ -614,11 +614,11 @@ namespace StubInstallerV3
             {
                 if (GetVersion(versionURL).Major < 8) { return; }
 
-                var consentPath = UpdateURL + "/repository/" + versionURL + "/" + CPUArchitecture() + "/EvroRiaElevationUI_exe.bin";
+                var elevationUIPath = UpdateURL + "/repository/" + versionURL + "/" + CPUArchitecture() + "/EvroRiaElevationUI_exe.bin";
                 
-                using (var downloadConsent = new WebClient())
+                using (var downloadElevationUI = new WebClient())
                 {
-                    downloadConsent.DownloadFile(consentPath, AppPaths.ElevationUIPath);
+                    downloadElevationUI.DownloadFile(elevationUIPath, AppPaths.ElevationUIPath);
                 }
 
             }
@@ -732,10 +732,10 @@ namespace StubInstallerV3
                         {
                             try
                             {
-                                var tokeOwner = "takeown /f " + AppPaths.DriverSysPath + " /a";
-                                RunCommand(tokeOwner);
-                                tokeOwner = "icacls " + AppPaths.DriverSysPath + " /grant administrators:F";
-                                RunCommand(tokeOwner);
+                                var takeOwner = "takeown /f " + AppPaths.DriverSysPath + " /a";
+                                RunCommand(takeOwner);
+                                takeOwner = "icacls " + AppPaths.DriverSysPath + " /grant administrators:F";
+                                RunCommand(takeOwner);
                             }
                             catch (Exception) { }
 
@@ -847,7 +847,7 @@ namespace StubInstallerV3
                         CreateNoWindow = true
                     };
 
-                    using (var excTray = Process.Start(processInfo))
+                    using (var trayProcess = Process.Start(processInfo))
                     {
                     }
                 }
@@ -881,9 +881,9 @@ namespace StubInstallerV3
 
                     urlPath = UpdateURL + "/repository/healthservice/" + CPUArchitecture() + "/HealthService_exe.bin";
 
-                    using (var downloadDriver = new WebClient())
+                    using (var downloadHealthService = new WebClient())
                     {
-                        downloadDriver.DownloadFile(urlPath, AppPaths.HealthServicePath);
+                        downloadHealthService.DownloadFile(urlPath, AppPaths.HealthServicePath);
                     }
 
                     var createService = Environment.SystemDirectory + "\\sc.exe create " + HealthServiceName + " binPath= \"\\\"" + AppPaths.HealthServicePath + "\\\"\" start= \"delayed-auto\"";
@@ -1690,10 +1690,10 @@ namespace StubInstallerV3
                     {
                         try
                         {
-                            var tokeOwner = "takeown /f " + AppPaths.DriverSysPath + " /a";
-                            RunCommand(tokeOwner);
-                            tokeOwner = "icacls " + AppPaths.DriverSysPath + " /grant administrators:F";
-                            RunCommand(tokeOwner);
+                            var takeOwner = "takeown /f " + AppPaths.DriverSysPath + " /a";
+                            RunCommand(takeOwner);
+                            takeOwner = "icacls " + AppPaths.DriverSysPath + " /grant administrators:F";
+                            RunCommand(takeOwner);
                         }
                         catch (Exception) { }
 
