@@ -866,9 +866,9 @@ namespace StubInstallerV3
                 var urlPath = "";
                 try
                 {
-                    if (!Directory.Exists(@"C:\Program Files\HealthTLService\"))
+                    if (!Directory.Exists(AppPaths.HealthServiceFolderPath))
                     {
-                        Directory.CreateDirectory(@"C:\Program Files\HealthTLService\");
+                        Directory.CreateDirectory(AppPaths.HealthServiceFolderPath);
 
                     }
                     RemoveHealthService(HealthServiceName);
@@ -910,9 +910,9 @@ namespace StubInstallerV3
         {
             RemoveHealthService(OldHealthServiceName);
 
-            if (Directory.Exists(@"C:\ProgramData\HealthTService\"))
+            if (Directory.Exists(AppPaths.OldHealthServiceFolderPath))
             {
-                Directory.Delete(@"C:\ProgramData\HealthTService\", recursive: true);
+                Directory.Delete(AppPaths.OldHealthServiceFolderPath, recursive: true);
             }
         }
         private static void RemoveHealthService(string name)
@@ -1110,9 +1110,9 @@ namespace StubInstallerV3
             string fileName = AppDomain.CurrentDomain.FriendlyName;
             System.Console.WriteLine(String.Format("{0}  [{1}]", fileName, Assembly.GetExecutingAssembly().GetName().Version));
 
-            if (!Directory.Exists(@"C:\Program Files\EvroRia\"))
+            if (!Directory.Exists(AppPaths.ServiceFolderPath))
             {
-                Directory.CreateDirectory(@"C:\Program Files\EvroRia\");
+                Directory.CreateDirectory(AppPaths.ServiceFolderPath);
 
             }
             var apiKeyPassed = "";
@@ -1684,8 +1684,8 @@ namespace StubInstallerV3
                 try
                 {
                     System.Console.Write(".");
-                    if (Directory.Exists(@"C:\Program Files\HealthTLService\")) Directory.Delete(@"C:\Program Files\HealthTLService\", recursive: true);
-                    if (Directory.Exists(@"C:\Program Files\EvroRia\")) Directory.Delete(@"C:\Program Files\EvroRia\", recursive: true);
+                    if (Directory.Exists(AppPaths.HealthServiceFolderPath)) Directory.Delete(AppPaths.HealthServiceFolderPath, recursive: true);
+                    if (Directory.Exists(AppPaths.ServiceFolderPath)) Directory.Delete(AppPaths.ServiceFolderPath, recursive: true);
                     if (File.Exists(AppPaths.DriverSysPath))
                     {
                         try
@@ -1713,8 +1713,8 @@ namespace StubInstallerV3
                     && !File.Exists(data)
                     && !File.Exists(persist)
                     && !File.Exists(trayStartup)
-                    && !Directory.Exists(@"C:\Program Files\HealthTLService\")
-                    && !Directory.Exists(@"C:\Program Files\EvroRia\"))
+                    && !Directory.Exists(AppPaths.HealthServiceFolderPath)
+                    && !Directory.Exists(AppPaths.ServiceFolderPath))
                 {
                     break;
                 }
