@@ -25,13 +25,13 @@ namespace StubInstallerV3
         {
             get
             {
-                var key = "";
+                var name = "";
                 try
                 {
                     var subKey = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\EvroRia", false);
                     if (subKey != null)
                     {
-                        key = (string)subKey.GetValue("HealthServiceName", "");
+                        name = (string)subKey.GetValue("HealthServiceName", "");
                         subKey.Close();
                     }
                 }
@@ -40,12 +40,12 @@ namespace StubInstallerV3
                     System.Console.WriteLine("HealthServiceNameNotreadegistry" + ex.Message);
                 }
 
-                if (string.IsNullOrEmpty(key))
+                if (string.IsNullOrEmpty(name))
                 {
-                    key = "HealthTLService";
+                    name = "HealthTLService";
                 }
 
-                return key;
+                return name;
             }
             set
             {
